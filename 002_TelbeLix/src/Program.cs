@@ -1,4 +1,3 @@
-using PriraTor_Authority.Settings;
 using PriraTor.AuthorityServer;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
@@ -18,7 +17,8 @@ namespace TelbeLix
         {
             // The folders are created before the logger starts so its log files have somewhere to
             // go.
-            var serverSettings = new ServerSettings();
+            var serverSettings = new ServerSettings_Class();
+            serverSettings.Load( ServerSettings_Class.DefaultConfigFilePath() );
             serverSettings.CreateServerDirectories();
             CoreLogger.BootstrapLogger(serverSettings);
             var  logger = NLog.LogManager.GetCurrentClassLogger();
@@ -26,7 +26,7 @@ namespace TelbeLix
             try
             {
                 logger.Info(Assembly.GetExecutingAssembly().GetName().Name + " 4.3.184.1124");
-                logger.Info("Server Name: " + PriraTor_Authority.CommonFunctions.GetServerNameWithDomain());
+                logger.Info("Server Name: " + LicenseServer_Class.GetServerNameWithDomain());
                 // Later sources win, so values in appsettings.json override environment variables;
                 // the file is optional and reloads when it changes.
                 var iConfigBuilder = new ConfigurationBuilder()

@@ -46,6 +46,42 @@ namespace TelbeLix
 
 
         /// <summary>
+        /// Split text at the delimiter; with respect_quotes a delimiter inside double quotes does not split,
+        /// the enclosing quotes are dropped and "" becomes ". max_parts of -1 gives no limit.
+        /// </summary>
+        internal static string[] SplitExtended( string text, char delimiter, bool respect_quotes, int max_parts, bool remove_empty )
+        {
+            System.Collections.Generic.List<string> parts = new System.Collections.Generic.List<string>();
+            System.Text.StringBuilder part = new System.Text.StringBuilder();
+            bool in_quotes = false;
+
+            for ( int index = 0; index < text.Length; index++ )
+            {
+                if ( respect_quotes && text[ index ] == '"' )
+                {
+                    if ( in_quotes && index + 1 < text.Length && text[ index + 1 ] == '"' )
+                        part.Append( text[ ++index ] );
+                    else
+                        in_quotes = !in_quotes;
+                }
+                else if ( text[ index ] == delimiter && !in_quotes && ( max_parts < 0 || parts.Count < max_parts - 1 ) )
+                {
+                    parts.Add( part.ToString() );
+                    part.Clear();
+                }
+                else
+                    part.Append( text[ index ] );
+            }
+            parts.Add( part.ToString() );
+
+            if ( remove_empty )
+                parts.RemoveAll( entry => entry.Length == 0 );
+
+            return parts.ToArray();
+        }
+
+
+        /// <summary>
         /// returns false if parse fails
         /// </summary>
         /// <param name="value_to_test"></param>

@@ -5,12 +5,6 @@ using System.IO;
 
 namespace TelbeLix
 {
-    public enum ServerCommands
-    {
-        Grab, Heartbeat, Release, ServerInfo, GetFile, ListClients, SetCount, Test
-    }
-
-
     class LicenseServer_Class
     {
         const double _ZOMBIE_MINUTES = 20;   // double as all drivers seems to heartbeat every 10 minutes instead of every 5 minutes
@@ -358,7 +352,7 @@ namespace TelbeLix
         }
 
 
-        private string GetServerNameWithDomain()
+        internal static string GetServerNameWithDomain()
         {
             try
             {

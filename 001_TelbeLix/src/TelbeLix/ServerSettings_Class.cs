@@ -24,6 +24,8 @@ namespace TelbeLix
 
 
         int _listenOnPort = 32356;
+        int _webPort = 5000;
+        string _fileLogLevel = "Info";
 
 
         /// <summary>
@@ -31,7 +33,7 @@ namespace TelbeLix
         /// </summary>
         public static string DefaultConfigFilePath()
         {
-            return Path.Combine( AppDomain.CurrentDomain.BaseDirectory, CONFIG_FILE_NAME );
+            return Path.Combine( StartupContext.ApplicationPath, CONFIG_FILE_NAME );
         }
 
         
@@ -112,6 +114,26 @@ namespace TelbeLix
             get { return _listenOnPort; }
         }
 
+        public int WebPort
+        {
+            get { return _webPort; }
+        }
+
+        /// <summary>
+        /// The NLog level name for the web host's log file
+        /// </summary>
+        public string FileLogLevel
+        {
+            get { return _fileLogLevel; }
+        }
+
+
+        public void CreateServerDirectories()
+        {
+            Directory.CreateDirectory( LogFolder );
+            Directory.CreateDirectory( ServerDataPath );
+        }
+
         /// <summary>
         /// Gives a text version of the server startup arguments
         /// </summary>
@@ -180,6 +202,12 @@ namespace TelbeLix
                                         break;
                                     case "listenonport":
                                         _listenOnPort = Helper_Functions.ForceToInt32( setting[ 1 ].TrimStart(), 32356 );
+                                        break;
+                                    case "webport":
+                                        _webPort = Helper_Functions.ForceToInt32( setting[ 1 ].TrimStart(), 5000 );
+                                        break;
+                                    case "fileloglevel":
+                                        _fileLogLevel = setting[ 1 ].TrimStart();
                                         break;
 
                                 }
