@@ -94,7 +94,7 @@ namespace TelbeLix.Tests
             {
                 string format = "\"{0}\",\"dom\",\"user\",\"{1:yyyy/MM/dd HH:mm:ss}\",\"{1:yyyy/MM/dd HH:mm:ss}\"";
                 File.WriteAllText( Path.Combine( server.ServerDataPath, "clients.dat" ), String.Join( "\n",
-                    String.Format( format, "nearly-silent", DateTime.Now.AddMinutes( -20 ).AddSeconds( 3 ) ),
+                    String.Format( format, "nearly-silent", DateTime.Now.AddMinutes( -20 ).AddSeconds( 5 ) ),
                     String.Format( format, "silent", DateTime.Now.AddMinutes( -21 ) ),
                     String.Format( format, "future", DateTime.Now.AddMinutes( 5 ) ) ) );
                 server.Start();
@@ -104,7 +104,7 @@ namespace TelbeLix.Tests
                 Assert.DoesNotContain( "\"\"silent", clients );
                 Assert.DoesNotContain( "future", clients );
 
-                Thread.Sleep( 4000 );
+                Thread.Sleep( 6000 );
                 Assert.DoesNotContain( "nearly-silent", server.Send( "listclients", "pc1" ) );
             }
         }

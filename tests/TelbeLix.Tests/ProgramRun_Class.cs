@@ -20,7 +20,7 @@ namespace TelbeLix.Tests
         public readonly int WebPort = TestServer_Class.FreePort();
         public readonly Process Program;
 
-        public ProgramRun_Class( string file_log_level )
+        public ProgramRun_Class( string file_log_level, bool with_licence = true )
         {
             Directory.CreateDirectory( Path.Combine( _appPath, "wwwroot" ) );
             Directory.CreateDirectory( Path.Combine( DataPath, "Authority" ) );
@@ -28,7 +28,8 @@ namespace TelbeLix.Tests
                 File.Copy( file, Path.Combine( _appPath, Path.GetFileName( file ) ) );
 
             File.WriteAllText( Path.Combine( _appPath, "wwwroot", "hello.txt" ), "hello from wwwroot" );
-            File.WriteAllText( Path.Combine( DataPath, "Authority", "PriraTor.lic" ), TestServer_Class.LICENCE_TEXT + "\n" );
+            if ( with_licence )
+                File.WriteAllText( Path.Combine( DataPath, "Authority", "PriraTor.lic" ), TestServer_Class.LICENCE_TEXT + "\n" );
             File.WriteAllText( Path.Combine( _appPath, "Authority.cfg" ), String.Format( "[Server]\nCommonDataPath={0}\nListenOnPort={1}\nWebPort={2}\nLogTarget=file\nFileLogLevel={3}\n", DataPath, ListenPort, WebPort, file_log_level ) );
 
             ProcessStartInfo start_info = new ProcessStartInfo( "mono-service", String.Format( "--no-daemon -l:{0} {1}", Path.Combine( _appPath, "service.lock" ), Path.Combine( _appPath, "TelbeLix.exe" ) ) );

@@ -28,6 +28,16 @@ namespace TelbeLix.Tests
         }
 
         [Fact]
+        public void Without_the_licence_file_only_the_web_port_answers()
+        {
+            using ( ProgramRun_Class run = new ProgramRun_Class( "Info", false ) )
+            {
+                Assert.Equal( "hello from wwwroot", run.Download() );
+                Assert.False( new GalmeVik.Net.BlockingTextTcpSocketClient( "127.0.0.1", run.ListenPort ).Connect() );
+            }
+        }
+
+        [Fact]
         public void FileLogLevel_keeps_requests_out_at_Info_and_an_unknown_level_ends_the_program()
         {
             using ( ProgramRun_Class run = new ProgramRun_Class( "Info" ) )
