@@ -9,7 +9,7 @@ using Xunit;
 namespace TelbeLix.Tests
 {
     /// <summary>
-    /// A licence server as Startup joins it: loaded from an Authority.cfg beside the test assembly,
+    /// A licence server as Startup joins it: loaded from an Authority.cfg beside the loaded TelbeLix.exe,
     /// with its own data folder and licence file, listening on a free port on a thread of its own
     /// </summary>
     class TestServer_Class : IDisposable
