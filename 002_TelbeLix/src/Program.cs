@@ -45,9 +45,9 @@ namespace TelbeLix
                     {
                         logging.ClearProviders();
                         logging.SetMinimumLevel(LogLevel.Debug);
-                        // NLog and Microsoft level ordinals line up, and the test is strict: a
-                        // file level of Info (2) lets only Warning (3) and above reach NLog.
-                        logging.AddFilter<NLogLoggerProvider>(level => level > (LogLevel)log_level.Ordinal);
+                        // NLog and Microsoft level ordinals line up: a file level of Info (2) lets
+                        // Information (2) and above reach NLog.
+                        logging.AddFilter<NLogLoggerProvider>(level => level >= (LogLevel)log_level.Ordinal);
                         logging.AddNLog();
 
                     })

@@ -11,7 +11,7 @@ namespace TelbeLix.Tests
         [Fact]
         public void The_program_serves_both_ports_and_ends_on_sigterm()
         {
-            using ( ProgramRun_Class run = new ProgramRun_Class( "Debug" ) )
+            using ( ProgramRun_Class run = new ProgramRun_Class( "Info" ) )
             {
                 string client = String.Format( "\"pc1\",\"dom\",\"user\",\"{0:yyyy/MM/dd HH:mm:ss}\",\"{0:yyyy/MM/dd HH:mm:ss}\"", DateTime.Now );
 
@@ -38,9 +38,9 @@ namespace TelbeLix.Tests
         }
 
         [Fact]
-        public void FileLogLevel_keeps_requests_out_at_Info_and_an_unknown_level_ends_the_program()
+        public void FileLogLevel_keeps_requests_out_at_Warn_and_an_unknown_level_ends_the_program()
         {
-            using ( ProgramRun_Class run = new ProgramRun_Class( "Info" ) )
+            using ( ProgramRun_Class run = new ProgramRun_Class( "Warn" ) )
             {
                 Assert.Equal( "hello from wwwroot", run.Download() );
                 Assert.Equal( 0, run.Stop() );

@@ -78,8 +78,8 @@ namespace TelbeLix
             the_string[0] = Helper_Functions.QuoteString( _computerName );
             the_string[1] = Helper_Functions.QuoteString( _domainName );
             the_string[2] = Helper_Functions.QuoteString( _userName );
-            the_string[3] = Helper_Functions.QuoteString( String.Format( "{0:yyyy/MM/dd HH:mm:ss}", _connectedSince ) );
-            the_string[4] = Helper_Functions.QuoteString( String.Format( "{0:yyyy/MM/dd HH:mm:ss}", _lastCheck ) );
+            the_string[3] = Helper_Functions.QuoteString( String.Format( System.Globalization.CultureInfo.InvariantCulture, "{0:yyyy/MM/dd HH:mm:ss}", _connectedSince ) );
+            the_string[4] = Helper_Functions.QuoteString( String.Format( System.Globalization.CultureInfo.InvariantCulture, "{0:yyyy/MM/dd HH:mm:ss}", _lastCheck ) );
 
             return String.Join( ",", the_string );
         }
@@ -97,8 +97,8 @@ namespace TelbeLix
                 client.ComputerName     = csv_Array[0];
                 client.DomainName       = csv_Array[1];
                 client.UserName         = csv_Array[2];
-                client.ConnectedSince   = DateTime.ParseExact( csv_Array[3], "yyyy/MM/dd HH:mm:ss", null );
-                client.LastCheck        = DateTime.ParseExact( csv_Array[4], "yyyy/MM/dd HH:mm:ss", null );
+                client.ConnectedSince   = DateTime.ParseExact( csv_Array[3], "yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture );
+                client.LastCheck        = DateTime.ParseExact( csv_Array[4], "yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture );
             }
 
             return client;

@@ -564,9 +564,8 @@ namespace TelbeLix
 
                 if ( _connectedClients.Count > 0 )
                 {
-                    TextWriter output_file = new StreamWriter( _serverSettings.ClientFilePath, false );
-                    output_file.Write( String.Join( "\n", client_array ) );
-                    output_file.Close();
+                    using ( TextWriter output_file = new StreamWriter( _serverSettings.ClientFilePath, false ) )
+                        output_file.Write( String.Join( "\n", client_array ) );
                 }
                 else
                 {

@@ -72,9 +72,9 @@ namespace TelbeLix
 
             // Output looks like: WARN,#2024/01/31 14:05:09#,"text". Quotes inside the text are
             // doubled and newlines become spaces, so each message stays one CSV row.
-            string log_text = String.Format("{0},#{1:yyyy/MM/dd HH:mm:ss}#,\"{2}\"", 
+            string log_text = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0},#{1:yyyy/MM/dd HH:mm:ss}#,\"{2}\"", 
                                              GetSeverityShortName(severity_level), message_time,
-                                             message_text.Replace("\"", "\"\"").Replace(System.Environment.NewLine, " "));
+                                             message_text.Replace("\"", "\"\"").Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' '));
 
             // Example: with the maximum at InfoNormal (8), InfoDetail (16) is dropped and
             // WarnNormal (4) is kept.
@@ -101,9 +101,8 @@ namespace TelbeLix
                         // swallowed, so logging never throws to the caller.
                         try
                         {
-                            TextWriter tw = new StreamWriter(_filePath, true);
-                            tw.WriteLine(log_text);
-                            tw.Close();
+                            using (TextWriter tw = new StreamWriter(_filePath, true))
+                                tw.WriteLine(log_text);
                         }
                         catch(Exception)
                         {

@@ -69,6 +69,7 @@ namespace GalmeVik.Net
 
         private byte[] _receiveBuffer = new byte[ 1024 ];   // buffer to put out received bytes into
         private System.Text.Encoding _textEncoding = System.Text.Encoding.Unicode;  // what encoding we use for text messages
+        private System.Text.Decoder _textDecoder = System.Text.Encoding.Unicode.GetDecoder();  // keeps a character split between reads
 
         protected string _errorDescription = "";
 
@@ -79,7 +80,7 @@ namespace GalmeVik.Net
         public System.Text.Encoding TextEncoding
         {
             get { return _textEncoding; }
-            set { _textEncoding = value; }
+            set { _textEncoding = value; _textDecoder = value.GetDecoder(); }
         }
 
         public EndPoint ServerEndPoint
@@ -98,6 +99,7 @@ namespace GalmeVik.Net
             int receive_length = 0;
             int bytes_received = 0;
             string raw_results = "";
+            char[] received_chars = new char[ _textEncoding.GetMaxCharCount( _receiveBuffer.Length ) ];
 
             // While there are bytes to read from the socket
             while ( total_bytes_read > 0 )
@@ -110,7 +112,7 @@ namespace GalmeVik.Net
 
                 // check at least one character has arrived
                 if ( bytes_received > 0 )
-                    raw_results += _textEncoding.GetString( _receiveBuffer, 0, bytes_received );
+                    raw_results += new string( received_chars, 0, _textDecoder.GetChars( _receiveBuffer, 0, bytes_received, received_chars, 0 ) );
 
                 // Subtract the bytes we just read from the total bytes to read
                 total_bytes_read -= bytes_received;
@@ -151,7 +153,13 @@ namespace GalmeVik.Net
         
         public void CloseAndDestroy()
         {
-            TcpSocket.Shutdown( SocketShutdown.Both );
+            try
+            {
+                TcpSocket.Shutdown( SocketShutdown.Both );
+            }
+            catch ( Exception )
+            {
+            }
             TcpSocket.Close();
         }
 
