@@ -87,9 +87,9 @@ namespace TelbeLix
                     if ( File.Exists( _serverSettings.FilePath ) )
                     {
                         // dump the startup arguments to the log
-                        string[] starup_args = Helper_Functions.SplitExtended( _serverSettings.ToCSV(), ',', true, -1, false );
+                        string[] startup_args = Helper_Functions.SplitExtended( _serverSettings.ToCSV(), ',', true, -1, false );
 
-                        foreach ( string text in starup_args )
+                        foreach ( string text in startup_args )
                             _debugLog.LogMessage( text, MessageSeverity.InfoNormal );
 
 

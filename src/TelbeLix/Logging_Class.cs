@@ -174,32 +174,32 @@ namespace TelbeLix
 
         private static EventLogEntryType GetSeverityEventType(MessageSeverity severity_level)
         {
-            EventLogEntryType etlg = EventLogEntryType.Information;
+            EventLogEntryType event_type = EventLogEntryType.Information;
             switch (severity_level)
             {
                 case MessageSeverity.ErrorSevere:
-                    etlg = EventLogEntryType.Error;
+                    event_type = EventLogEntryType.Error;
                     break;
 
                 case MessageSeverity.WarnSevere:
                 case MessageSeverity.WarnNormal:
-                    etlg = EventLogEntryType.Warning;
+                    event_type = EventLogEntryType.Warning;
                     break;
 
                 case MessageSeverity.InfoNormal:
                 case MessageSeverity.InfoDetail:
-                    etlg = EventLogEntryType.Information;
+                    event_type = EventLogEntryType.Information;
                     break;
 
                 case MessageSeverity.TodoItem:
-                    etlg = EventLogEntryType.Information;
+                    event_type = EventLogEntryType.Information;
                     break;
 
                 default:
-                    etlg = EventLogEntryType.Information;
+                    event_type = EventLogEntryType.Information;
                     break;
             }
-            return etlg;
+            return event_type;
         }
 
         /// <summary>

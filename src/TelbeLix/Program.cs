@@ -40,7 +40,7 @@ namespace TelbeLix
                 // An unknown level name throws here and ends in the general catch with exit code
                 // 1.
                 var log_level = NLog.LogLevel.FromString(serverSettings.FileLogLevel);
-                var builder =  new WebHostBuilder()
+                var host =  new WebHostBuilder()
                     .ConfigureLogging(logging =>
                     {
                         logging.ClearProviders();
@@ -67,11 +67,11 @@ namespace TelbeLix
                 // service controller.
                 if (Debugger.IsAttached)
                 {
-                    builder.Run();
+                    host.Run();
                 }
                 else
                 {
-                    builder.RunAsService();
+                    host.RunAsService();
                 }
 
 

@@ -19,7 +19,7 @@ namespace TelbeLix
 
 
         string _errorDescription = "";
-        MessageSeverity _maxLogServerity = MessageSeverity.InfoNormal;
+        MessageSeverity _maxLogSeverity = MessageSeverity.InfoNormal;
         MessageTarget _logTarget;
 
 
@@ -38,7 +38,7 @@ namespace TelbeLix
 
         
         /// <summary>
-        /// The full license path will be the concatonation of C:\ProgramData\Northwind Software\PriraTor\Authority\ and FILE_PATH
+        /// The full license path will be the concatenation of C:\ProgramData\Northwind Software\PriraTor\Authority\ and _filePath
         /// </summary>
         public string FilePath
         {
@@ -47,7 +47,7 @@ namespace TelbeLix
 
 
         /// <summary>
-        /// The full path to the log folder will be the concatonation of C:\ProgramData\Northwind Software\PriraTor\ and LOG_PATH
+        /// The full path to the log folder will be the concatenation of C:\ProgramData\Northwind Software\PriraTor\ and _logFolder
         /// </summary>
         public string LogFolder
         {
@@ -56,7 +56,7 @@ namespace TelbeLix
 
 
         /// <summary>
-        /// The full log file path will be the concatonation of the folder specified in LOG_PATH and LOG_FILE
+        /// The full log file path will be the concatenation of the folder specified in _logFolder and _logFile
         /// </summary>
         public string LogFile
         {
@@ -99,8 +99,8 @@ namespace TelbeLix
 
         public MessageSeverity MaxLogSeverity
         {
-            get { return _maxLogServerity; }
-            set { _maxLogServerity = value; }
+            get { return _maxLogSeverity; }
+            set { _maxLogSeverity = value; }
         }
 
         public MessageTarget LogTarget
@@ -198,7 +198,7 @@ namespace TelbeLix
                                         _logTarget = StringToLogTarget( setting[ 1 ].TrimStart() );
                                         break;
                                     case "loglevel":
-                                        _maxLogServerity = ( MessageSeverity ) Helper_Functions.ForceToInt32( setting[ 1 ].TrimStart(), 8 );
+                                        _maxLogSeverity = ( MessageSeverity ) Helper_Functions.ForceToInt32( setting[ 1 ].TrimStart(), 8 );
                                         break;
                                     case "listenonport":
                                         _listenOnPort = Helper_Functions.ForceToInt32( setting[ 1 ].TrimStart(), 32356 );

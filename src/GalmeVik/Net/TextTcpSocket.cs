@@ -93,7 +93,7 @@ namespace GalmeVik.Net
 
         public string Receive()
         {
-            int total_bytes_read = TcpSocket.Available;
+            int bytes_to_read = TcpSocket.Available;
 
 
             int receive_length = 0;
@@ -102,11 +102,11 @@ namespace GalmeVik.Net
             char[] received_chars = new char[ _textEncoding.GetMaxCharCount( _receiveBuffer.Length ) ];
 
             // While there are bytes to read from the socket
-            while ( total_bytes_read > 0 )
+            while ( bytes_to_read > 0 )
             {
                 // Use the socket's blocking receive method.  No need to do anymore polling here as we will only
                 // attempt to receive once we know there is data to be received.
-                receive_length = Math.Min( _receiveBuffer.Length, total_bytes_read );
+                receive_length = Math.Min( _receiveBuffer.Length, bytes_to_read );
 
                 bytes_received = TcpSocket.Receive( _receiveBuffer, 0, receive_length, SocketFlags.Partial );
 
@@ -115,7 +115,7 @@ namespace GalmeVik.Net
                     raw_results += new string( received_chars, 0, _textDecoder.GetChars( _receiveBuffer, 0, bytes_received, received_chars, 0 ) );
 
                 // Subtract the bytes we just read from the total bytes to read
-                total_bytes_read -= bytes_received;
+                bytes_to_read -= bytes_received;
             }
 
             return raw_results;
@@ -134,9 +134,9 @@ namespace GalmeVik.Net
         }
 
 
-        public int Send( string tcpWrite )
+        public int Send( string text_to_send )
         {
-            return TcpSocket.Send( _textEncoding.GetBytes( tcpWrite ) );
+            return TcpSocket.Send( _textEncoding.GetBytes( text_to_send ) );
         }
 
 
