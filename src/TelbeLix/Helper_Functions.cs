@@ -89,10 +89,7 @@ namespace TelbeLix
         internal static bool isInt32( string value_to_test )
         {
             int int_value;
-            bool return_value;
-            return_value = Int32.TryParse( value_to_test, out int_value );
-
-            return return_value;
+            return Int32.TryParse( value_to_test, out int_value );
         }
 
         /// <summary>

@@ -50,8 +50,7 @@ namespace TelbeLix
         /// <returns>True</returns>
         public bool LogMessage(string message_text, MessageSeverity severity_level)
         {
-            DateTime message_time = DateTime.Now;
-            return LogMessage(message_text, severity_level, message_time);
+            return LogMessage(message_text, severity_level, DateTime.Now);
         }
 
 

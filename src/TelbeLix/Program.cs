@@ -25,7 +25,7 @@ namespace TelbeLix
 
             try
             {
-                logger.Info(Assembly.GetExecutingAssembly().GetName().Name + " 4.3.184.1124");
+                logger.Info(Assembly.GetExecutingAssembly().GetName().Name + ' ' + Assembly.GetExecutingAssembly().GetName().Version);
                 logger.Info("Server Name: " + LicenseServer_Class.GetServerNameWithDomain());
                 // Later sources win, so values in appsettings.json override environment variables;
                 // the file is optional and reloads when it changes.

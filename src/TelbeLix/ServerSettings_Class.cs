@@ -76,7 +76,7 @@ namespace TelbeLix
 
         public string ClientFilePath
         {
-            get { return Path.Combine( ServerDataPath, _clientFile ); ; }
+            get { return Path.Combine( ServerDataPath, _clientFile ); }
 
         }
 
@@ -198,7 +198,7 @@ namespace TelbeLix
                                         _logTarget = StringToLogTarget( setting[ 1 ].TrimStart() );
                                         break;
                                     case "loglevel":
-                                        _maxLogSeverity = ( MessageSeverity ) Helper_Functions.ForceToInt32( setting[ 1 ].TrimStart(), 8 );
+                                        _maxLogSeverity = ( MessageSeverity ) Helper_Functions.ForceToInt32( setting[ 1 ].TrimStart(), ( int ) MessageSeverity.InfoNormal );
                                         break;
                                     case "listenonport":
                                         _listenOnPort = Helper_Functions.ForceToInt32( setting[ 1 ].TrimStart(), 32356 );
